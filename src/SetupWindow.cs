@@ -149,7 +149,7 @@ namespace YQWorkSetup
             return hero;
         }
 
-        static Border LogoBadge(double size)
+        internal static Border LogoBadge(double size)
         {
             // 与网站统一口径：把透明底的品牌图统一放在白色圆角背景里（方案 B）。
             // 图片加载失败仍回退成 YQ 文字（例如旧版打包资源里没有图）。
@@ -247,7 +247,7 @@ namespace YQWorkSetup
             var meta = new DockPanel { Margin = new Thickness(20, 12, 20, 12), LastChildFill = false };
             var modelText = new TextBlock
             {
-                Text = "V0.3.11 · 安装即同意数据仅存本机",
+                Text = "V" + AppVersion.Value + " · 安装即同意数据仅存本机",
                 FontSize = 12,
                 Foreground = new SolidColorBrush(Brand.Muted),
                 VerticalAlignment = VerticalAlignment.Center
