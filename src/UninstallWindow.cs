@@ -99,7 +99,7 @@ namespace YQWorkSetup
         }
 
         // 页面：白色圆形 Logo（与安装页同一徽标）、标题、一行说明、下方的按钮或进度条；右上角 ✕ 关闭。
-        static UIElement Page(string title, string line, UIElement bottom)
+        UIElement Page(string title, string line, UIElement bottom)
         {
             var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(40, 0, 40, 0) };
             stack.Children.Add(SetupWindow.LogoBadge(68));
@@ -119,7 +119,7 @@ namespace YQWorkSetup
 
             var grid = new Grid();
             grid.Children.Add(stack);
-            var close = Ui.CaptionButton("✕", () => Window.GetWindow(grid).Close());
+            var close = Ui.CaptionButton("✕", Close);
             close.HorizontalAlignment = HorizontalAlignment.Right;
             close.VerticalAlignment = VerticalAlignment.Top;
             close.Margin = new Thickness(0, 8, 10, 0);
