@@ -30,7 +30,8 @@ namespace YQWorkSetup
             {
                 File.WriteAllText(AutoTestFile,
                     "{\"ok\":" + (ok ? "true" : "false") + ",\"message\":\"" +
-                    message.Replace("\\", "\\\\").Replace("\"", "'") + "\"}");
+                    System.Text.RegularExpressions.Regex.Replace(message.Replace("\\", "\\\\").Replace("\"", "'"),
+                        "[\\x00-\\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}");
             }
             catch { }
             // 以明确退出码结束进程。
@@ -475,14 +476,14 @@ namespace YQWorkSetup
             try
             {
                 _statusText.Text = "正在获取最新版本…";
-                var client = new WebClient();
+                using var client = new WebClient();
                 var setupName = await Task.Run(() => client.DownloadString("http://203.0.113.10/dist/latest-win.txt").Trim());
                 if (string.IsNullOrEmpty(setupName) || setupName.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) < 0)
                     throw new Exception("服务器上没有可用的安装包信息");
                 var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "yqwork-" + setupName);
                 _statusText.Text = "正在下载 " + setupName + "…";
 
-                var dl = new WebClient();
+                using var dl = new WebClient();
                 dl.DownloadProgressChanged += (s, e) =>
                 {
                     int pct = Math.Min(80, (int)(e.ProgressPercentage * 0.8));
@@ -500,7 +501,7 @@ namespace YQWorkSetup
                 {
                     UseShellExecute = false
                 };
-                var proc = Process.Start(psi);
+                using var proc = Process.Start(psi);
                 // 安装阶段用解压体量近似估进度（NSIS 静默安装无进度回报）：82→99。
                 await Task.Run(() =>
                 {
