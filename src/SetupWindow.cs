@@ -204,7 +204,7 @@ namespace YQWorkSetup
                 FontSize = 16,
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Focusable = false,
-                Foreground = inverted ? (Brush)new SolidColorBrush(Brand.Teal) : Brushes.White,
+                Foreground = inverted ? new SolidColorBrush(Brand.Teal) : Brushes.White,
                 BorderThickness = new Thickness(0)
             };
             var normal = inverted ? Colors.White : Brand.Teal;
@@ -227,7 +227,7 @@ namespace YQWorkSetup
             };
             logoRow.Children.Add(LogoBadge(92));
             var brandLine = Brand.WordmarkOrText(30);
-            ((FrameworkElement)(object)brandLine).Margin = new Thickness(0, 18, 0, 0);
+            brandLine.Margin = new Thickness(0, 18, 0, 0);
             logoRow.Children.Add(brandLine);
             logoRow.Children.Add(new TextBlock
             {
@@ -238,7 +238,7 @@ namespace YQWorkSetup
                 Margin = new Thickness(0, 10, 0, 0)
             });
             logoRow.Children.Add(PrimaryButton("快速安装", 180, () => StartInstall(), inverted: true));
-            ((Button)(object)logoRow.Children[logoRow.Children.Count - 1]).Margin = new Thickness(0, 26, 0, 0);
+            ((Button)logoRow.Children[logoRow.Children.Count - 1]).Margin = new Thickness(0, 26, 0, 0);
 
             var hero = HeroPanel(logoRow, confirmClose: false);
             Grid.SetRow(hero, 0);
@@ -371,9 +371,9 @@ namespace YQWorkSetup
 
             var logoArea = new Grid();
             var waterBrand = Brand.WordmarkOrText(15);
-            ((FrameworkElement)(object)waterBrand).HorizontalAlignment = HorizontalAlignment.Left;
-            ((FrameworkElement)(object)waterBrand).VerticalAlignment = VerticalAlignment.Top;
-            ((FrameworkElement)(object)waterBrand).Margin = new Thickness(20, 16, 0, 0);
+            waterBrand.HorizontalAlignment = HorizontalAlignment.Left;
+            waterBrand.VerticalAlignment = VerticalAlignment.Top;
+            waterBrand.Margin = new Thickness(20, 16, 0, 0);
             logoArea.Children.Add(waterBrand);
             var carousel = new StackPanel
             {

@@ -134,7 +134,7 @@ namespace YQWorkSetup
             {
                 Content = text, Width = 110, Height = 36, FontSize = 14, Margin = new Thickness(6, 0, 6, 0),
                 Cursor = System.Windows.Input.Cursors.Hand, Focusable = false, BorderThickness = new Thickness(0),
-                Foreground = primary ? (Brush)new SolidColorBrush(Brand.Teal) : Brushes.White
+                Foreground = primary ? new SolidColorBrush(Brand.Teal) : Brushes.White
             };
             btn.Template = primary
                 ? Ui.FlatButtonTemplate(Colors.White, Color.FromRgb(0xEF, 0xF5, 0xF5), 6)
