@@ -246,15 +246,15 @@ namespace YQWorkSetup
 
             var bottom = new StackPanel { Background = Brushes.White };
             var meta = new DockPanel { Margin = new Thickness(20, 12, 20, 12), LastChildFill = false };
-            var modelText = new TextBlock
+            var versionText = new TextBlock
             {
                 Text = "V" + AppVersion.Value + " · 安装即同意数据仅存本机",
                 FontSize = 12,
                 Foreground = new SolidColorBrush(Brand.Muted),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            DockPanel.SetDock(modelText, Dock.Left);
-            meta.Children.Add(modelText);
+            DockPanel.SetDock(versionText, Dock.Left);
+            meta.Children.Add(versionText);
 
             _customPanel = new StackPanel
             {
