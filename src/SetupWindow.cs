@@ -152,7 +152,7 @@ namespace YQWorkSetup
 
         internal static Border LogoBadge(double size)
         {
-            // 与网站统一口径：把透明底的品牌图统一放在白色圆角背景里（方案 B）。
+            // 与网站统一口径：把透明底的品牌图统一放在白色圆角背景里。
             // 图片加载失败仍回退成 YQ 文字（例如旧版打包资源里没有图）。
             var badge = new Border
             {
